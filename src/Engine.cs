@@ -1,0 +1,4 @@
+namespace QualaVia.Engine {
+    public class Engine {
+    }
+}
