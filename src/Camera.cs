@@ -22,10 +22,12 @@ namespace QualaVia.Engine {
 
         public Matrix4 CreatePerspectiveFieldOfView(float fov, float zNear, float zFar) {
             this.fov = fov;
+            this.zNear = zNear;
+            this.zFar = zFar;
             // Aspect is taken from the global Qualavia window size, so a zero height gives an
             // infinite or NaN aspect.
             float aspect = (float)Qualavia.width / (float)Qualavia.height;
-            Matrix4.CreatePerspectiveFieldOfView(GetFovRadians(), aspect, 1.0f, 100f, out projectionMatrix);
+            Matrix4.CreatePerspectiveFieldOfView(GetFovRadians(), aspect, zNear, zFar, out projectionMatrix);
             projectionMode = ProjectionMode.Perspective;
             return projectionMatrix;
         }

@@ -111,6 +111,9 @@ namespace QualaVia.Engine {
         /// </summary>
         public void StartPrePass() {
             fbo.pre.Bind();
+            // Draw leaves a G-buffer sampler's unit active; pass 1 reads the diffuse texture from
+            // unit 0.
+            GL.ActiveTexture(TextureUnit.Texture0);
             ShaderManager.Use("deferred_pass1");
         }
         /// <summary>

@@ -86,14 +86,14 @@ namespace QualaVia.Engine {
             {
                 // behind
                 new Vector3(-dimesions.X + offsetX,-dimesions.Y + offsetY, -dimesions.Z + offsetZ),
-                new Vector3(-dimesions.X + offsetX, dimesions.Y + offsetY, dimesions.Z + offsetZ),
-                new Vector3(dimesions.X + offsetX, dimesions.Y + offsetY, dimesions.Z + offsetZ),
-                new Vector3(dimesions.X + offsetX, -dimesions.Y + offsetY, dimesions.Z + offsetZ),
-                // front
-                new Vector3(-dimesions.X + offsetX,-dimesions.Y + offsetY, dimesions.Z + offsetZ),
                 new Vector3(-dimesions.X + offsetX, dimesions.Y + offsetY, -dimesions.Z + offsetZ),
                 new Vector3(dimesions.X + offsetX, dimesions.Y + offsetY, -dimesions.Z + offsetZ),
                 new Vector3(dimesions.X + offsetX, -dimesions.Y + offsetY, -dimesions.Z + offsetZ),
+                // front
+                new Vector3(-dimesions.X + offsetX,-dimesions.Y + offsetY, dimesions.Z + offsetZ),
+                new Vector3(-dimesions.X + offsetX, dimesions.Y + offsetY, dimesions.Z + offsetZ),
+                new Vector3(dimesions.X + offsetX, dimesions.Y + offsetY, dimesions.Z + offsetZ),
+                new Vector3(dimesions.X + offsetX, -dimesions.Y + offsetY, dimesions.Z + offsetZ),
                 new Vector3(0,0,0),
             };
             int[] indices = new int[]
@@ -252,7 +252,22 @@ namespace QualaVia.Engine {
                 vao.AddVertexAttrib("in_joint", joint, 4, VertexAttribPointerType.Float, true);
             GL.BindVertexArray(0);
         }
+        /// <summary>
+        /// Reads the KHR_materials_common extension; a diffuse texture is loaded from Images/ and
+        /// kept under TextureManager's name for it, a diffuse colour is not kept.
+        /// </summary>
         private void TryReadMaterial(glTFLoader.Schema.Primitive primitive, glTFLoader.Schema.Gltf model) {
+            if (primitive.Material == null)
+                return;
+            JObject common = model.Materials[primitive.Material].Extensions["KHR_materials_common"];
+            JObject values = (JObject)common["values"];
+            material = common.ToObject<KHR_Material>();
+            new JsonSerializer().Populate(new JObject(values.Properties().Where(p => p.Name != "diffuse")).CreateReader(), material);
+            if (values["diffuse"] != null && values["diffuse"].Type == JTokenType.String) {
+                string uri = model.Images[model.Textures[(string)values["diffuse"]].Source].Uri;
+                TextureManager.Load(uri);
+                material.diffuse = uri.Substring(0, uri.LastIndexOf("."));
+            }
         }
         /// <summary>
         /// Each primitive replaces the VAO and buffers of the previous one, so only the last

@@ -8,7 +8,6 @@ using OpenTK.Graphics.OpenGL4;
 using System.IO;
 using QualaVia.Engine;
 using Un4seen.Bass;
-using Un4seen.Bass.AddOn.Mix;
 using Newtonsoft.Json;
 using glTFLoader;
 using glTFLoader.Schema;
@@ -22,7 +21,7 @@ namespace QualaVia.Engine
 	class Model
 	{
 		Dictionary<string, Mesh> meshes = new Dictionary<string, Mesh>();
-		BoundingBox bbox = new BoundingBox();
+		public BoundingBox bbox = new BoundingBox();
 
 		public Matrix4 transform;
 		public Matrix4 rotation;
@@ -81,8 +80,8 @@ namespace QualaVia.Engine
 
 						var inverseMatrixAccessor = model.Accessors[skin.InverseBindMatrices];
 						// Each joint's inverse bind matrix is found by its index in JointNames,
-						// counted from the start of the buffer view times the accessor stride.
-						int address = model.BufferViews[inverseMatrixAccessor.BufferView].ByteOffset + inverseMatrixAccessor.ByteStride * indexJoints;
+						// counted from the accessor's start in the buffer view times its stride.
+						int address = model.BufferViews[inverseMatrixAccessor.BufferView].ByteOffset + inverseMatrixAccessor.ByteOffset + inverseMatrixAccessor.ByteStride * indexJoints;
 
 						int y = 0;
 						int x = 0;
@@ -199,6 +198,7 @@ namespace QualaVia.Engine
 
 		public void Draw()
 		{
+			shader.UseProgram();
 			shader.SetMatrix(transform, "modelview_matrix");
 			shader.SetMatrix(projectionMatrix, "projection_matrix");
 

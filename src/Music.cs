@@ -1,6 +1,5 @@
 using System;
 using Un4seen.Bass;
-using Un4seen.Bass.AddOn.Mix;
 
 namespace QualaVia.Engine
 {

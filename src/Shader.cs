@@ -142,6 +142,8 @@ namespace QualaVia.Engine
             }
 
             this.programHandle = GL.CreateProgram();
+            // Locations belong to the program, so the cache starts again with each new one.
+            uniforms.Clear();
             foreach (int programHandle in programHandles)
             {
                 GL.AttachShader(this.programHandle, programHandle);
@@ -169,8 +171,8 @@ namespace QualaVia.Engine
         }
 
         /// <summary>
-        /// Locations are cached per name, including -1 for unknown names; the cache is never
-        /// cleared when the program is rebuilt.
+        /// Locations are cached per name, including -1 for unknown names, until the program is
+        /// rebuilt.
         /// </summary>
         public int Location(string location)
         {

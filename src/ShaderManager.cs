@@ -81,9 +81,8 @@ namespace QualaVia.Engine
 		{
 			var difference = DateTime.Now - lastChange;
 			difference = difference.Duration();
-			// Uses only the millisecond part of the interval, so repeated events for one save are
-			// dropped only when that part is under 10.
-			if (difference.Milliseconds < 10) { return; }
+			// Repeated events for one save come within 10 ms of the last one and are dropped.
+			if (difference.TotalMilliseconds < 10) { return; }
 
 			Thread.Sleep(100);
 

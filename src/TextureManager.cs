@@ -27,13 +27,12 @@ namespace QualaVia.Engine
 
 		public static void Load(string name, TextureTarget textureTarget)
 		{
-			// The check uses the name with its extension, but the texture is stored without it, so
-			// calling again with the same file name loads it again.
-			if (textures.ContainsKey(name)) { return; }
-			Texture texture = new Texture();
 			string filename = name;
 			// Throws when the name has no '.', because LastIndexOf returns -1.
 			name = name.Substring(0, name.LastIndexOf("."));
+			// The texture is held under the name without its extension.
+			if (textures.ContainsKey(name)) { return; }
+			Texture texture = new Texture();
 			texture.LoadTexture(textureTarget, path+filename);
 			textures[name] = texture;
 		}
