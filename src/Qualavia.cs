@@ -50,6 +50,7 @@ namespace QualaVia.Demo
 			queue.Model(model);
 			queue.CamUniforms(camera);
 			queue.End();
+			// The floor has no material: drawn after the model, it takes the model's texture.
 			queue.Start();
 			queue.Shader(shader);
 			queue.Mesh(floor);
@@ -77,6 +78,7 @@ namespace QualaVia.Demo
 		{
 			ShaderManager.Update();
 			GL.Enable(EnableCap.DepthTest);
+			// Pass 2 reads a linear depth still cleared to 0 as nothing drawn.
 			GL.ClearColor(0, 0, 0, 0);
 
 			// Depth from the light: its matrices stand in for the camera's.

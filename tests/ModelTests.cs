@@ -53,6 +53,8 @@ namespace QualaVia.Engine.Tests
             Music.Play();
             Music.Pause();
             Vector4 top = new Vector4(0, 2, 0, 1);
+            // Draw uses the model's own program, whichever was in use before.
+            GL.UseProgram(0);
 
             // At rest every joint matrix is the identity; the tip's inverse bind matrix holds the
             // root's offset too, so this needs the tip to follow its parent.
