@@ -71,9 +71,11 @@ namespace QualaVia.Engine
 			int size = accessor.Type == Accessor.TypeEnum.VEC4 ? 4 : accessor.Type == Accessor.TypeEnum.VEC3 ? 3 : 1;
 			int offset = model.BufferViews[accessor.BufferView].ByteOffset + accessor.ByteOffset;
 			float[] data = new float[accessor.Count * size];
+			// A stride of 0 means the elements are tightly packed.
+			int stride = accessor.ByteStride != 0 ? accessor.ByteStride : 4 * size;
 			for (int i = 0; i < data.Length; i++)
 			{
-				data[i] = BitConverter.ToSingle(buffer, offset + accessor.ByteStride * (i / size) + 4 * (i % size));
+				data[i] = BitConverter.ToSingle(buffer, offset + stride * (i / size) + 4 * (i % size));
 			}
 			return data;
 		}

@@ -111,25 +111,23 @@ namespace QualaVia.Engine {
             vao.Bind();
             this.indices = new VBO(BufferTarget.ElementArrayBuffer, indices);
             position = new VBO(BufferTarget.ArrayBuffer, points);
-            // The corner positions are reused as normals, so each normal points outward from the
-            // cube centre.
-            normal = new VBO(BufferTarget.ArrayBuffer, points);
+            // The corners less the anchor's offset serve as normals, so each normal points outward
+            // from the cube centre.
+            normal = new VBO(BufferTarget.ArrayBuffer, points.Select(p => p - new Vector3(offsetX, offsetY, offsetZ)).ToArray());
             TryToSetVertexAttributes();
         }
 
         /// <summary>
-        /// Walks the POSITION data by ByteStride over the whole buffer view and widens bbox with
-        /// each vertex.
+        /// Walks the accessor's POSITION elements by their stride and widens bbox with each vertex.
         /// </summary>
         private void CalculateBoundingBox(glTFLoader.Schema.Primitive primitive) {
             var accessor = model.Accessors[primitive.Attributes["POSITION"]];
             bbox = new BoundingBox();
-            int bufferOffset = model.BufferViews[accessor.BufferView].ByteOffset;
-            int bufferLength = model.BufferViews[accessor.BufferView].ByteLength;
             int offset = model.BufferViews[accessor.BufferView].ByteOffset + accessor.ByteOffset;
             int i = 0;
-            // The loop runs while i < bufferLength; a ByteStride of 0 never advances i.
-            while (i + bufferOffset < bufferOffset + bufferLength) {
+            // A stride of 0 means the three floats of each vertex are tightly packed.
+            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : 12;
+            while (i < accessor.Count * stride) {
                 float x = BitConverter.ToSingle(binary, offset + i + 0);
                 float y = BitConverter.ToSingle(binary, offset + i + 4);
                 float z = BitConverter.ToSingle(binary, offset + i + 8);
@@ -139,7 +137,7 @@ namespace QualaVia.Engine {
                 bbox.min.Y = Math.Min(y, bbox.min.Y);
                 bbox.max.Z = Math.Max(z, bbox.max.Z);
                 bbox.min.Z = Math.Min(z, bbox.min.Z);
-                i += accessor.ByteStride;
+                i += stride;
             }
 
         }
@@ -149,65 +147,61 @@ namespace QualaVia.Engine {
             // blob.
             int offset = model.BufferViews[accessor.BufferView].ByteOffset + accessor.ByteOffset;
             int i = 0;
+            // A stride of 0 means tightly packed elements: SCALAR to VEC4 hold one to four
+            // components, of 2 bytes for unsigned shorts (5123) and 4 for floats.
+            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : ((int)thingType + 1) * (accessor.ComponentType == 5123 ? 2 : 4);
             switch (thingType) {
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC4:
                     Vector4[] temp4Array = new Vector4[accessor.Count];
-                    int b4ufferOffset = model.BufferViews[accessor.BufferView].ByteOffset;
-                    int b4ufferLength = model.BufferViews[accessor.BufferView].ByteLength;
                     int fromOffset = 0;
-                    // Reads one element per ByteStride step across the whole view length, so the
-                    // view size sets the element count, not accessor.Count.
-                    while (fromOffset + b4ufferOffset < b4ufferOffset + b4ufferLength) {
+                    // Reads accessor.Count elements, one per stride, as a view may hold other data.
+                    while (i < accessor.Count) {
                         temp4Array[i].X = BitConverter.ToSingle(binary, offset + fromOffset + 0);
                         temp4Array[i].Y = BitConverter.ToSingle(binary, offset + fromOffset + 4);
                         temp4Array[i].Z = BitConverter.ToSingle(binary, offset + fromOffset + 8);
                         temp4Array[i].W = BitConverter.ToSingle(binary, offset + fromOffset + 12);
                         i++;
-                        fromOffset += accessor.ByteStride;
+                        fromOffset += stride;
                     }
                     targetVBO = new VBO(buffertTarget, temp4Array, bufferUsageHint);
                     break;
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC3: {
                         Vector3[] temp3Array = new Vector3[accessor.Count];
-                        int bufferOffset = model.BufferViews[accessor.BufferView].ByteOffset;
-                        int bufferLength = model.BufferViews[accessor.BufferView].ByteLength;
                         int j = 0;
-                        while (j + bufferOffset < bufferOffset + bufferLength) {
+                        while (i < accessor.Count) {
                             temp3Array[i].X = BitConverter.ToSingle(binary, offset + j + 0);
                             temp3Array[i].Y = BitConverter.ToSingle(binary, offset + j + 4);
                             temp3Array[i].Z = BitConverter.ToSingle(binary, offset + j + 8);
                             i++;
-                            j += accessor.ByteStride;
+                            j += stride;
                         }
                         targetVBO = new VBO(buffertTarget, temp3Array, bufferUsageHint);
                         break;
                     }
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC2:
                     Vector2[] temp2Array = new Vector2[accessor.Count];
-                    int bufferOffset2 = model.BufferViews[accessor.BufferView].ByteOffset;
-                    int bufferLength2 = model.BufferViews[accessor.BufferView].ByteLength;
                     int k = 0;
-                    while (k + bufferOffset2 < bufferOffset2 + bufferLength2) {
+                    while (i < accessor.Count) {
                         temp2Array[i].X = BitConverter.ToSingle(binary, offset + k + 0);
                         temp2Array[i].Y = BitConverter.ToSingle(binary, offset + k + 4);
                         i++;
-                        k += accessor.ByteStride;
+                        k += stride;
                     }
                     targetVBO = new VBO(buffertTarget, temp2Array, bufferUsageHint);
                     break;
                 case glTFLoader.Schema.Accessor.TypeEnum.SCALAR:
-                    // A stride of 2 is read as 16-bit signed ints and widened to int, because the
+                    // A stride of 2 is read as 16-bit unsigned ints and widened to int, because the
                     // draw calls use UnsignedInt indices.
-                    if (accessor.ByteStride == 2) {
+                    if (stride == 2) {
                         int[] ints = new int[accessor.Count];
-                        for (int j = 0; j < model.BufferViews[accessor.BufferView].ByteLength; j += accessor.ByteStride) {
-                            ints[i] = BitConverter.ToInt16(binary, offset + j);
+                        for (int j = 0; i < accessor.Count; j += stride) {
+                            ints[i] = BitConverter.ToUInt16(binary, offset + j);
                             i++;
                         }
                         targetVBO = new VBO(buffertTarget, ints, bufferUsageHint);
                     } else {
                         float[] floats = new float[accessor.Count];
-                        for (int j = 0; j < model.BufferViews[accessor.BufferView].ByteLength; j += accessor.ByteStride) {
+                        for (int j = 0; i < accessor.Count; j += stride) {
                             floats[i] = BitConverter.ToSingle(binary, offset + j);
                             i++;
                         }

@@ -79,15 +79,17 @@ namespace QualaVia.Engine
 						newBone.LoadFromGLTF(nodeJoint, model, buffer);
 
 						var inverseMatrixAccessor = model.Accessors[skin.InverseBindMatrices];
+						// A stride of 0 means the 64-byte matrices are tightly packed.
+						int stride = inverseMatrixAccessor.ByteStride != 0 ? inverseMatrixAccessor.ByteStride : 64;
 						// Each joint's inverse bind matrix is found by its index in JointNames,
 						// counted from the accessor's start in the buffer view times its stride.
-						int address = model.BufferViews[inverseMatrixAccessor.BufferView].ByteOffset + inverseMatrixAccessor.ByteOffset + inverseMatrixAccessor.ByteStride * indexJoints;
+						int address = model.BufferViews[inverseMatrixAccessor.BufferView].ByteOffset + inverseMatrixAccessor.ByteOffset + stride * indexJoints;
 
 						int y = 0;
 						int x = 0;
 						// Reads one 16-byte group of four floats per pass into row x, so a 64-byte
 						// stride fills rows 0 to 3.
-						for (int i = address; i < address + inverseMatrixAccessor.ByteStride; i += sizeof(float) * 4)
+						for (int i = address; i < address + stride; i += sizeof(float) * 4)
 						{
 							newBone.inverseBindMatrice[x, y++] = BitConverter.ToSingle(buffer, i + 0);
 							newBone.inverseBindMatrice[x, y++] = BitConverter.ToSingle(buffer, i + 4);
@@ -129,9 +131,9 @@ namespace QualaVia.Engine
 							var jointNode = model.Nodes[joint];
 							foreach (var child in jointNode.Children)
 							{
-								// Throws if a joint's child node is not itself a joint of a loaded
-								// skin.
-								bones[joint].AddChild(bones[child]);
+								// A child that is not a joint, such as an attached mesh, has no bone.
+								if (bones.ContainsKey(child))
+									bones[joint].AddChild(bones[child]);
 							}
 						}
 					}

@@ -108,8 +108,9 @@ namespace QualaVia.Engine
         {
             foreach (Item item in items)
             {
-                // With an override the override program is bound, but uniform locations are still
-                // looked up in the item's own shader.
+                // With an override the override program is bound, and uniform locations are looked
+                // up in it.
+                Shader shader = this.overrideShader ?? item.shader;
                 if (this.overrideShader == null)
                     item.shader.UseProgram();
                 else
@@ -122,32 +123,32 @@ namespace QualaVia.Engine
                     // set.
                     if (pair.Value.GetType() == typeof(System.Single))
                     {
-                        GL.Uniform1(item.shader.Location(pair.Key), (float)pair.Value);
+                        GL.Uniform1(shader.Location(pair.Key), (float)pair.Value);
                     }
                     else if (pair.Value.GetType() == typeof(System.Int32))
                     {
-                        GL.Uniform1(item.shader.Location(pair.Key), (int)pair.Value);
+                        GL.Uniform1(shader.Location(pair.Key), (int)pair.Value);
                     }
                     else if (pair.Value.GetType() == typeof(double))
                     {
-                        GL.Uniform1(item.shader.Location(pair.Key), (double)pair.Value);
+                        GL.Uniform1(shader.Location(pair.Key), (double)pair.Value);
                     }
                     else if (pair.Value.GetType() == typeof(OpenTK.Vector2))
                     {
-                        GL.Uniform2(item.shader.Location(pair.Key), (OpenTK.Vector2)pair.Value);
+                        GL.Uniform2(shader.Location(pair.Key), (OpenTK.Vector2)pair.Value);
                     }
                     else if (pair.Value.GetType() == typeof(OpenTK.Vector3))
                     {
-                        GL.Uniform3(item.shader.Location(pair.Key), (OpenTK.Vector3)pair.Value);
+                        GL.Uniform3(shader.Location(pair.Key), (OpenTK.Vector3)pair.Value);
                     }
                     else if (pair.Value.GetType() == typeof(OpenTK.Vector4))
                     {
-                        GL.Uniform4(item.shader.Location(pair.Key), (OpenTK.Vector4)pair.Value);
+                        GL.Uniform4(shader.Location(pair.Key), (OpenTK.Vector4)pair.Value);
                     }
                     else if (pair.Value.GetType() == typeof(OpenTK.Matrix4))
                     {
                         OpenTK.Matrix4 mat = (OpenTK.Matrix4)pair.Value;
-                        GL.UniformMatrix4(item.shader.Location(pair.Key),false,ref mat);
+                        GL.UniformMatrix4(shader.Location(pair.Key),false,ref mat);
                     }
                 }
 

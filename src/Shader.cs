@@ -7,7 +7,7 @@ namespace QualaVia.Engine
 {
     /// <summary>
     /// Wraps one GL program built from up to three stages; uniform locations are cached by name and
-    /// the program is used only after a compile and link that left no info log.
+    /// the program is used only after every stage compiled and the link succeeded.
     /// </summary>
     internal class Shader
     {
@@ -85,9 +85,9 @@ namespace QualaVia.Engine
         {
             GL.ShaderSource(handle, source);
             GL.CompileShader(handle);
-            // Any info log text counts as failure, so a driver that logs only warnings also makes
-            // the stage fail.
-            if (GL.GetShaderInfoLog(handle).Length > 0)
+            // The status decides, as a driver may log warnings for a stage that compiled.
+            GL.GetShader(handle, ShaderParameter.CompileStatus, out int compiled);
+            if (compiled == 0)
             {
                 Console.WriteLine(GL.GetShaderInfoLog(handle));
                 return false;
@@ -97,8 +97,8 @@ namespace QualaVia.Engine
 
 
         /// <summary>
-        /// Empty or null sources are skipped. isSuccess is overwritten by each stage, so only the
-        /// last compiled stage decides whether linking goes ahead.
+        /// Empty or null sources are skipped; linking goes ahead only if every compiled stage
+        /// succeeded.
         /// </summary>
         public bool Compile(string vertexProgram, string fragmentProgram, string geometryProgram)
         {
@@ -118,7 +118,7 @@ namespace QualaVia.Engine
                 this.fragmentProgram = fragmentProgram;
                 this.fragmentProgramHandle = GL.CreateShader(ShaderType.FragmentShader);
                 programHandles.Add(this.fragmentProgramHandle);
-                isSuccess = Compile(this.fragmentProgramHandle, this.fragmentProgram);
+                isSuccess = Compile(this.fragmentProgramHandle, this.fragmentProgram) && isSuccess;
             }
 
             if (geometryProgram != null && geometryProgram.Length > 0)
@@ -126,13 +126,16 @@ namespace QualaVia.Engine
                 this.geometryProgram = geometryProgram;
                 this.geometryProgramHandle = GL.CreateShader(ShaderType.GeometryShader);
                 programHandles.Add(this.geometryProgramHandle);
-                isSuccess = Compile(this.geometryProgramHandle, this.geometryProgram);
+                isSuccess = Compile(this.geometryProgramHandle, this.geometryProgram) && isSuccess;
             }
 
             isUsable = isSuccess;
 
             if (!isSuccess)
+            {
+                programHandles.ForEach(handle => GL.DeleteShader(handle));
                 return false;
+            }
 
             // The old program is deleted only once every compiled stage passed, so a failed
             // compile leaves it in place, though isUsable is already false.
@@ -150,9 +153,12 @@ namespace QualaVia.Engine
             }
 
             GL.LinkProgram(this.programHandle);
+            // The stages go with the program when it is deleted.
+            programHandles.ForEach(handle => GL.DeleteShader(handle));
             
-            // As with compiling, any link log text marks the shader unusable.
-            if (GL.GetProgramInfoLog(this.programHandle).Length > 0)
+            // As with compiling, the link status decides whether the shader is usable.
+            GL.GetProgram(this.programHandle, GetProgramParameterName.LinkStatus, out int linked);
+            if (linked == 0)
             {
                 this.isUsable = false;
                 Console.WriteLine(GL.GetProgramInfoLog(this.programHandle));

@@ -87,16 +87,20 @@ namespace QualaVia.Engine
 			Thread.Sleep(100);
 
 			lastChange = DateTime.Now;
-			// Strips the five-character ".glsl" extension to get back the cache key.
-			string name = e.Name.Substring(0, e.Name.Length - 5);
+			// Strips the ".glsl" extension to get back the cache key.
+			string name = Path.GetFileNameWithoutExtension(e.Name);
 
 			Console.WriteLine(e.Name + " has changed.");
 
-			if (shaders.ContainsKey(name))
+			// The render thread reads the list in Update.
+			lock (reloadList)
 			{
-				if (reloadList.Contains(name) == false)
+				if (shaders.ContainsKey(name))
 				{
-					reloadList.Add(name);
+					if (reloadList.Contains(name) == false)
+					{
+						reloadList.Add(name);
+					}
 				}
 			}
 		}
@@ -106,11 +110,14 @@ namespace QualaVia.Engine
 		/// </summary>
 		public static void Update()
 		{
-			foreach (var shaderName in reloadList)
+			lock (reloadList)
 			{
-				shaders[shaderName].ReloadFromFile();
+				foreach (var shaderName in reloadList)
+				{
+					shaders[shaderName].ReloadFromFile();
+				}
+				reloadList.Clear();
 			}
-			reloadList.Clear();
 		}
 	}
 }

@@ -73,8 +73,9 @@ namespace QualaVia.Engine
 		public int LoadTexture(TextureTarget textureTarget, string filename)
 		{
 			this.textureTarget = textureTarget;
-			var bitmap = new Bitmap(filename);
-			return LoadTexture(textureTarget, bitmap);
+			// Disposing releases the image file and its memory once uploaded.
+			using (var bitmap = new Bitmap(filename))
+				return LoadTexture(textureTarget, bitmap);
 		}
 
 		/// <summary>

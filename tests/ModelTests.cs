@@ -1,7 +1,10 @@
+using System;
 using System.Collections;
+using System.IO;
 using System.Reflection;
 using OpenTK;
 using OpenTK.Graphics.OpenGL4;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace QualaVia.Engine.Tests
@@ -35,6 +38,46 @@ namespace QualaVia.Engine.Tests
             Assert.Equal(new Vector3(-0.25f, 0, -0.25f), model.bbox.min);
             Assert.Equal(new Vector3(0.25f, 2, 0.25f), model.bbox.max);
             Assert.Equal(2, ((IDictionary)Field(model, "bones")).Count);
+        }
+
+        [Fact]
+        public void LoadsPackedDataSharedViewsAndAttachedNodes()
+        {
+            // The sample as another exporter may write it: no strides for tightly packed data,
+            // normals in the positions' view, a node attached to the tip and a last index past
+            // 32767 (read, not drawn).
+            var gltf = JObject.Parse(File.ReadAllText("Models/Arm/Arm.gltf"));
+            foreach (JProperty accessor in gltf["accessors"])
+                ((JObject)accessor.Value).Remove("byteStride");
+            gltf["accessors"]["acc_normal"]["bufferView"] = "bv_position";
+            gltf["accessors"]["acc_normal"]["byteOffset"] = 384;
+            gltf["bufferViews"]["bv_position"]["byteLength"] = 768;
+            gltf["nodes"]["attached"] = new JObject();
+            ((JArray)gltf["nodes"]["tip"]["children"]).Add("attached");
+            byte[] binary = File.ReadAllBytes("Models/Arm/buffer_combined.bin");
+            BitConverter.GetBytes((ushort)40000).CopyTo(binary, 2048 + 118);
+            string dir = Path.Combine(Path.GetTempPath(), "packed") + "/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + "Arm.gltf", gltf.ToString());
+            File.WriteAllBytes(dir + "buffer_combined.bin", binary);
+
+            var packed = new Model();
+            packed.LoadGLTF(dir + "Arm.gltf", ShaderManager.Get("deferred_pass1"));
+            var sample = LoadSample();
+            Assert.Equal(sample.bbox.min, packed.bbox.min);
+            Assert.Equal(sample.bbox.max, packed.bbox.max);
+            var last = new int[1];
+            GL.BindBuffer(BufferTarget.CopyReadBuffer, ((Mesh)((IDictionary)Field(packed, "meshes"))["mesh"]).indices.handle);
+            GL.GetBufferSubData(BufferTarget.CopyReadBuffer, (IntPtr)(59 * 4), (IntPtr)4, last);
+            Assert.Equal(40000, last[0]);
+
+            // Inverse bind matrices and keys read alike: the same pose with the tip turned.
+            Music.Load("Music/soundtrack.wav");
+            Music.Play();
+            Music.Pause();
+            Music.SetPosition(4);
+            var compute = typeof(Model).GetMethod("ComputeJointMatrices", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal((Matrix4[])compute.Invoke(sample, null), (Matrix4[])compute.Invoke(packed, null));
         }
 
         static Matrix4 Joint(Model model, int i)

@@ -52,6 +52,12 @@ namespace QualaVia.Engine.Tests
                 if (depth < 1) covered++;
             FBO.UnBind();
             Assert.InRange(covered, 2700, 2850);
+
+            // Anchored by its top, the cube's normals still point out from its own centre.
+            var normals = new Vector3[8];
+            GL.BindBuffer(BufferTarget.CopyReadBuffer, Cube(Vector3.One, Mesh.Anchor.Top).normal.handle);
+            GL.GetBufferSubData(BufferTarget.CopyReadBuffer, IntPtr.Zero, (IntPtr)(8 * Vector3.SizeInBytes), normals);
+            Assert.Equal(new Vector3(-0.5f, 0.5f, -0.5f), normals[1]);
         }
 
         [Fact]
@@ -128,9 +134,15 @@ namespace QualaVia.Engine.Tests
             queue.Render();
             float under = GLWindow.Read(PixelFormat.DepthComponent, 512, 512)[0];
             float open = GLWindow.Read(PixelFormat.DepthComponent, 100, 100)[0];
-            shadowMap.UnUse();
             Assert.Equal(1, open);
             Assert.True(under < 0.5f, under.ToString());
+
+            // An override whose uniforms lie elsewhere than in the items' shader gets them too.
+            queue.OverrideShader(new Shader("#version 430\nlayout(location = 0) in vec3 in_position;\nlayout(location = 5) uniform mat4 modelview_matrix;\nlayout(location = 6) uniform mat4 projection_matrix;\nvoid main() { gl_Position = projection_matrix * modelview_matrix * vec4(in_position, 1); }\n", "#version 430\nvoid main() {}\n", null));
+            shadowMap.Use();
+            queue.Render();
+            Assert.Equal(under, GLWindow.Read(PixelFormat.DepthComponent, 512, 512)[0]);
+            shadowMap.UnUse();
         }
 
         [Fact]

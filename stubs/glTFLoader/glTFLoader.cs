@@ -39,6 +39,7 @@ namespace glTFLoader.Schema
         public string BufferView { get; set; }
         public int ByteOffset { get; set; }
         public int ByteStride { get; set; }
+        public int ComponentType { get; set; }
         public int Count { get; set; }
         public TypeEnum Type { get; set; }
     }
