@@ -111,10 +111,7 @@ namespace QualaVia.Engine
                 // With an override the override program is bound, and uniform locations are looked
                 // up in it.
                 Shader shader = this.overrideShader ?? item.shader;
-                if (this.overrideShader == null)
-                    item.shader.UseProgram();
-                else
-                    this.overrideShader.UseProgram();
+                shader.UseProgram();
 
 
                 foreach (KeyValuePair<string, object> pair in item.uniforms)
