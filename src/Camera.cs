@@ -26,7 +26,7 @@ namespace QualaVia.Engine {
             this.zFar = zFar;
             // Aspect is taken from the global Qualavia window size, so a zero height gives an
             // infinite or NaN aspect.
-            float aspect = (float)Qualavia.width / (float)Qualavia.height;
+            float aspect = (float)Qualavia.width / Qualavia.height;
             Matrix4.CreatePerspectiveFieldOfView(GetFovRadians(), aspect, zNear, zFar, out projectionMatrix);
             projectionMode = ProjectionMode.Perspective;
             return projectionMatrix;

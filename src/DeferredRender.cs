@@ -45,7 +45,7 @@ namespace QualaVia.Engine {
                     sample *= (float)rand.NextDouble();
                     // Scales later samples further out: i = 0 gives 0.1, i = 32 gives lerp(0.1, 1,
                     // 0.25) = 0.325, i = 63 gives nearly 1.
-                    float scale = (float)i / 64.0f;
+                    float scale = (float)i / ssaoKernel.Length;
                     scale = Misc.Lerp(0.1f, 1.0f, scale * scale);
                     sample *= scale;
                     ssaoKernel[i] = sample;

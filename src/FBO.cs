@@ -45,7 +45,7 @@ namespace QualaVia.Engine {
         /// current.
         /// </summary>
         public void AttachColor(FramebufferAttachment attachment, int renderTexture) {
-            if ((int)attachment > (int)FramebufferAttachment.ColorAttachment0 && (int)attachment < (int)FramebufferAttachment.ColorAttachment15)
+            if (attachment > FramebufferAttachment.ColorAttachment0 && attachment < FramebufferAttachment.ColorAttachment15)
                 multitarget = true;
             // Attachment enum values are reused as draw-buffer values, so the list order decides
             // the fragment output index.

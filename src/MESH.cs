@@ -148,8 +148,8 @@ namespace QualaVia.Engine {
             int offset = model.BufferViews[accessor.BufferView].ByteOffset + accessor.ByteOffset;
             int i = 0;
             // A stride of 0 means tightly packed elements: SCALAR to VEC4 hold one to four
-            // components, of 2 bytes for unsigned shorts (5123) and 4 for floats.
-            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : ((int)thingType + 1) * (accessor.ComponentType == 5123 ? 2 : 4);
+            // components, of 2 bytes for unsigned shorts and 4 for floats.
+            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : ((int)thingType + 1) * (accessor.ComponentType == (int)DrawElementsType.UnsignedShort ? 2 : 4);
             switch (thingType) {
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC4:
                     Vector4[] temp4Array = new Vector4[accessor.Count];

@@ -44,7 +44,7 @@ namespace QualaVia.Engine
 
 		public static void SetPosition(float seconds)
 		{
-			if (stream == 0 || !Bass.BASS_ChannelSetPosition(stream, (double)seconds))
+			if (stream == 0 || !Bass.BASS_ChannelSetPosition(stream, seconds))
 			{
 				Console.WriteLine("Error={0}", Bass.BASS_ErrorGetCode());
 			}
