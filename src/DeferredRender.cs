@@ -76,7 +76,7 @@ namespace QualaVia.Engine {
                 Marshal.FreeHGlobal(ptr);
                 // Nearest filtering and repeat wrapping keep each noise texel distinct while
                 // tiling it over the screen.
-                noise.SeTexParams(TextureMinFilter.Nearest, TextureWrapMode.Repeat);
+                noise.SetTexParams(TextureMinFilter.Nearest, TextureWrapMode.Repeat);
             }
 
             /// <summary>
@@ -104,7 +104,7 @@ namespace QualaVia.Engine {
             ShaderManager.LoadFile("deferred_pass2");
             quad.Shader = ShaderManager.Get("deferred_pass2");
             // The quad is built with the shader already set, because the VAO is created from it.
-            quad.GenerateFullscreenSquad(width / (float)height);
+            quad.GenerateFullscreenQuad(width / (float)height);
         }
         /// <summary>
         /// Later geometry draws go into the pre-pass FBO with the first-pass shader active.

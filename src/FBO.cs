@@ -56,8 +56,8 @@ namespace QualaVia.Engine {
         /// num is an offset from ColorAttachment0; 2 gives ColorAttachment2.
         /// </summary>
         public void AttachColor(int num, int renderTexture) {
-            FramebufferAttachment attachemt = (FramebufferAttachment)((int)FramebufferAttachment.ColorAttachment0 + num);
-            AttachColor(attachemt, renderTexture);
+            FramebufferAttachment attachment = (FramebufferAttachment)((int)FramebufferAttachment.ColorAttachment0 + num);
+            AttachColor(attachment, renderTexture);
 
         }
         public void AttachColor(int id, string name) {

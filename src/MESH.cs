@@ -46,7 +46,7 @@ namespace QualaVia.Engine {
         /// Quad width follows the aspect ratio at unit height; aspect 1.6 gives corners at x =
         /// ±0.8, y = ±0.5.
         /// </summary>
-        public void GenerateFullscreenSquad(float aspect) {
+        public void GenerateFullscreenQuad(float aspect) {
             float hw = aspect / 2, hh = 0.5f;
             Vector3[] position = new Vector3[] { new Vector3(-hw, hh, 0), new Vector3(hw, hh, 0), new Vector3(hw, -hh, 0), new Vector3(-hw, -hh, 0) };
             Vector2[] texture = new Vector2[] { new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0), new Vector2(0, 0) };
@@ -67,33 +67,33 @@ namespace QualaVia.Engine {
         /// Anchor shifts the cube on each axis: Bottom moves it so its minimum face sits at 0, Top
         /// so its maximum face sits at 0, and Center leaves it centred.
         /// </summary>
-        public void GenerateCube(Vector3 dimesions, Anchor anchorX, Anchor anchorY, Anchor anchorZ) {
+        public void GenerateCube(Vector3 dimensions, Anchor anchorX, Anchor anchorY, Anchor anchorZ) {
             float offsetX = 0, offsetY = 0, offsetZ = 0;
-            dimesions /= 2;
+            dimensions /= 2;
             if (anchorX == Anchor.Bottom)
-                offsetX += dimesions.X;
+                offsetX += dimensions.X;
             if (anchorX == Anchor.Top)
-                offsetX -= dimesions.X;
+                offsetX -= dimensions.X;
             if (anchorY == Anchor.Bottom)
-                offsetY += dimesions.Y;
+                offsetY += dimensions.Y;
             if (anchorY == Anchor.Top)
-                offsetY -= dimesions.Y;
+                offsetY -= dimensions.Y;
             if (anchorZ == Anchor.Bottom)
-                offsetZ += dimesions.Z;
+                offsetZ += dimensions.Z;
             if (anchorZ == Anchor.Top)
-                offsetZ -= dimesions.Z;
+                offsetZ -= dimensions.Z;
             Vector3[] points = new Vector3[]
             {
                 // behind
-                new Vector3(-dimesions.X + offsetX,-dimesions.Y + offsetY, -dimesions.Z + offsetZ),
-                new Vector3(-dimesions.X + offsetX, dimesions.Y + offsetY, -dimesions.Z + offsetZ),
-                new Vector3(dimesions.X + offsetX, dimesions.Y + offsetY, -dimesions.Z + offsetZ),
-                new Vector3(dimesions.X + offsetX, -dimesions.Y + offsetY, -dimesions.Z + offsetZ),
+                new Vector3(-dimensions.X + offsetX,-dimensions.Y + offsetY, -dimensions.Z + offsetZ),
+                new Vector3(-dimensions.X + offsetX, dimensions.Y + offsetY, -dimensions.Z + offsetZ),
+                new Vector3(dimensions.X + offsetX, dimensions.Y + offsetY, -dimensions.Z + offsetZ),
+                new Vector3(dimensions.X + offsetX, -dimensions.Y + offsetY, -dimensions.Z + offsetZ),
                 // front
-                new Vector3(-dimesions.X + offsetX,-dimesions.Y + offsetY, dimesions.Z + offsetZ),
-                new Vector3(-dimesions.X + offsetX, dimesions.Y + offsetY, dimesions.Z + offsetZ),
-                new Vector3(dimesions.X + offsetX, dimesions.Y + offsetY, dimesions.Z + offsetZ),
-                new Vector3(dimesions.X + offsetX, -dimesions.Y + offsetY, dimesions.Z + offsetZ),
+                new Vector3(-dimensions.X + offsetX,-dimensions.Y + offsetY, dimensions.Z + offsetZ),
+                new Vector3(-dimensions.X + offsetX, dimensions.Y + offsetY, dimensions.Z + offsetZ),
+                new Vector3(dimensions.X + offsetX, dimensions.Y + offsetY, dimensions.Z + offsetZ),
+                new Vector3(dimensions.X + offsetX, -dimensions.Y + offsetY, dimensions.Z + offsetZ),
                 new Vector3(0,0,0),
             };
             int[] indices = new int[]
@@ -141,16 +141,16 @@ namespace QualaVia.Engine {
             }
 
         }
-        private void ReadBuffer(glTFLoader.Schema.Accessor accessor, out VBO targetVBO, BufferTarget buffertTarget, BufferUsageHint bufferUsageHint = BufferUsageHint.StaticDraw) {
-            var thingType = accessor.Type;
+        private void ReadBuffer(glTFLoader.Schema.Accessor accessor, out VBO targetVBO, BufferTarget bufferTarget, BufferUsageHint bufferUsageHint = BufferUsageHint.StaticDraw) {
+            var type = accessor.Type;
             // The read start is the view offset plus the accessor offset into the shared binary
             // blob.
             int offset = model.BufferViews[accessor.BufferView].ByteOffset + accessor.ByteOffset;
             int i = 0;
             // A stride of 0 means tightly packed elements: SCALAR to VEC4 hold one to four
             // components, of 2 bytes for unsigned shorts and 4 for floats.
-            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : ((int)thingType + 1) * (accessor.ComponentType == (int)DrawElementsType.UnsignedShort ? 2 : 4);
-            switch (thingType) {
+            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : ((int)type + 1) * (accessor.ComponentType == (int)DrawElementsType.UnsignedShort ? 2 : 4);
+            switch (type) {
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC4:
                     Vector4[] temp4Array = new Vector4[accessor.Count];
                     int fromOffset = 0;
@@ -163,7 +163,7 @@ namespace QualaVia.Engine {
                         i++;
                         fromOffset += stride;
                     }
-                    targetVBO = new VBO(buffertTarget, temp4Array, bufferUsageHint);
+                    targetVBO = new VBO(bufferTarget, temp4Array, bufferUsageHint);
                     break;
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC3: {
                         Vector3[] temp3Array = new Vector3[accessor.Count];
@@ -175,7 +175,7 @@ namespace QualaVia.Engine {
                             i++;
                             j += stride;
                         }
-                        targetVBO = new VBO(buffertTarget, temp3Array, bufferUsageHint);
+                        targetVBO = new VBO(bufferTarget, temp3Array, bufferUsageHint);
                         break;
                     }
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC2:
@@ -187,7 +187,7 @@ namespace QualaVia.Engine {
                         i++;
                         k += stride;
                     }
-                    targetVBO = new VBO(buffertTarget, temp2Array, bufferUsageHint);
+                    targetVBO = new VBO(bufferTarget, temp2Array, bufferUsageHint);
                     break;
                 case glTFLoader.Schema.Accessor.TypeEnum.SCALAR:
                     // A stride of 2 is read as 16-bit unsigned ints and widened to int, because the
@@ -198,31 +198,31 @@ namespace QualaVia.Engine {
                             ints[i] = BitConverter.ToUInt16(binary, offset + j);
                             i++;
                         }
-                        targetVBO = new VBO(buffertTarget, ints, bufferUsageHint);
+                        targetVBO = new VBO(bufferTarget, ints, bufferUsageHint);
                     } else {
                         float[] floats = new float[accessor.Count];
                         for (int j = 0; i < accessor.Count; j += stride) {
                             floats[i] = BitConverter.ToSingle(binary, offset + j);
                             i++;
                         }
-                        targetVBO = new VBO(buffertTarget, floats, bufferUsageHint);
+                        targetVBO = new VBO(bufferTarget, floats, bufferUsageHint);
                     }
                     break;
                 // Unsupported accessor types give an empty buffer instead of failing.
                 default:
-                    targetVBO = new VBO(buffertTarget, new Vector3[0], bufferUsageHint);
+                    targetVBO = new VBO(bufferTarget, new Vector3[0], bufferUsageHint);
                     break;
             }
         }
         /// <summary>
         /// targetVBO stays null when the attribute is absent, so TryToSetVertexAttributes skips it.
         /// </summary>
-        private void TryReadBuffer(glTFLoader.Schema.Primitive primitive, string name, out VBO targetVBO, BufferTarget buffertTarget, BufferUsageHint bufferUsageHint = BufferUsageHint.StaticDraw) {
+        private void TryReadBuffer(glTFLoader.Schema.Primitive primitive, string name, out VBO targetVBO, BufferTarget bufferTarget, BufferUsageHint bufferUsageHint = BufferUsageHint.StaticDraw) {
             targetVBO = null;
             if (primitive.Attributes.ContainsKey(name)) {
                 targetVBO = new VBO(BufferTarget.ArrayBuffer, new int[0], BufferUsageHint.StreamRead);
                 var accessor = model.Accessors[primitive.Attributes[name]];
-                ReadBuffer(accessor, out targetVBO, buffertTarget, bufferUsageHint);
+                ReadBuffer(accessor, out targetVBO, bufferTarget, bufferUsageHint);
             }
 
         }

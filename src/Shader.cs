@@ -198,21 +198,21 @@ namespace QualaVia.Engine
         {
         }
 
-        public void SetMatrix(Matrix4 matrix, string target, bool transponse = false)
+        public void SetMatrix(Matrix4 matrix, string target, bool transpose = false)
         {
-            GL.UniformMatrix4(Location(target), transponse, ref matrix);
+            GL.UniformMatrix4(Location(target), transpose, ref matrix);
         }
 
         /// <summary>
         /// Each element is set through its own indexed name, e.g. "bones[2]", so every element gets
         /// its own cache entry.
         /// </summary>
-        public void SetMatrix(Matrix4[] matrix, string target, bool transponse = false)
+        public void SetMatrix(Matrix4[] matrix, string target, bool transpose = false)
         {
             int size = matrix.Length;
             for (int i = 0; i < size; i++)
             {
-                GL.UniformMatrix4(Location(target+"["+i+"]"), transponse, ref matrix[i]);
+                GL.UniformMatrix4(Location(target+"["+i+"]"), transpose, ref matrix[i]);
             }
         }
     }

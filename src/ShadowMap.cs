@@ -34,7 +34,7 @@ namespace QualaVia.Engine
 			texDepthMap.Bind();
 			// Passing a null pointer allocates the depth storage without uploading any data.
 			GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.DepthComponent, shadowWidth, shadowHeight, 0, PixelFormat.DepthComponent, PixelType.Float, IntPtr.Zero);
-			texDepthMap.SeTexParams(TextureMinFilter.Nearest, TextureWrapMode.ClampToBorder);
+			texDepthMap.SetTexParams(TextureMinFilter.Nearest, TextureWrapMode.ClampToBorder);
 			float[] borderColor = { 1.0f, 1.0f, 1.0f, 1.0f };
 			// The white border makes samples outside the map read as full depth, so those areas
 			// are never in shadow.

@@ -33,7 +33,7 @@ namespace QualaVia.Engine
 		/// <summary>
 		/// The single filter value is used for both minification and magnification.
 		/// </summary>
-		public void SeTexParams(TextureMinFilter magFilter, TextureWrapMode wrapMode)
+		public void SetTexParams(TextureMinFilter magFilter, TextureWrapMode wrapMode)
 		{
 			GL.TexParameter(textureTarget, TextureParameterName.TextureMinFilter, (int)magFilter);
 			GL.TexParameter(textureTarget, TextureParameterName.TextureMagFilter, (int)magFilter);
