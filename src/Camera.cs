@@ -39,7 +39,7 @@ namespace QualaVia.Engine {
         /// Converts the stored degree value; 90 degrees gives 90 / 180 * pi = about 1.5708 radians.
         /// </summary>
         public float GetFovRadians() {
-            return (fov / 180) * (float)System.Math.PI;
+            return (fov / 180) * MathHelper.Pi;
         }
     }
 }

@@ -132,7 +132,7 @@ namespace QualaVia.Engine {
 
             Matrix4 modelview_matrix = Matrix4.LookAt(eye, target, up);
             Matrix4 projection_matrix;
-            Matrix4.CreatePerspectiveFieldOfView((float)(System.Math.PI / 2.0), width / (float)height, 0.1f, 6f, out projection_matrix);
+            Matrix4.CreatePerspectiveFieldOfView(MathHelper.PiOver2, width / (float)height, 0.1f, 6f, out projection_matrix);
 
             shader.SetMatrix(modelview_matrix, "modelview_matrix");
             shader.SetMatrix(projection_matrix, "projection_matrix");

@@ -126,7 +126,7 @@ namespace QualaVia.Engine {
             int offset = model.BufferViews[accessor.BufferView].ByteOffset + accessor.ByteOffset;
             int i = 0;
             // A stride of 0 means the three floats of each vertex are tightly packed.
-            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : 12;
+            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : Vector3.SizeInBytes;
             while (i < accessor.Count * stride) {
                 float x = BitConverter.ToSingle(binary, offset + i + 0);
                 float y = BitConverter.ToSingle(binary, offset + i + 4);
@@ -149,7 +149,7 @@ namespace QualaVia.Engine {
             int i = 0;
             // A stride of 0 means tightly packed elements: SCALAR to VEC4 hold one to four
             // components, of 2 bytes for unsigned shorts and 4 for floats.
-            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : ((int)type + 1) * (accessor.ComponentType == (int)DrawElementsType.UnsignedShort ? 2 : 4);
+            int stride = accessor.ByteStride != 0 ? accessor.ByteStride : ((int)type + 1) * (accessor.ComponentType == (int)DrawElementsType.UnsignedShort ? sizeof(ushort) : sizeof(float));
             switch (type) {
                 case glTFLoader.Schema.Accessor.TypeEnum.VEC4:
                     Vector4[] temp4Array = new Vector4[accessor.Count];

@@ -33,10 +33,10 @@ namespace QualaVia.Engine
 		/// <summary>
 		/// The single filter value is used for both minification and magnification.
 		/// </summary>
-		public void SetTexParams(TextureMinFilter magFilter, TextureWrapMode wrapMode)
+		public void SetTexParams(TextureMinFilter filter, TextureWrapMode wrapMode)
 		{
-			GL.TexParameter(textureTarget, TextureParameterName.TextureMinFilter, (int)magFilter);
-			GL.TexParameter(textureTarget, TextureParameterName.TextureMagFilter, (int)magFilter);
+			GL.TexParameter(textureTarget, TextureParameterName.TextureMinFilter, (int)filter);
+			GL.TexParameter(textureTarget, TextureParameterName.TextureMagFilter, (int)filter);
 			GL.TexParameter(textureTarget, TextureParameterName.TextureWrapS, (int)wrapMode);
 			GL.TexParameter(textureTarget, TextureParameterName.TextureWrapT, (int)wrapMode);
 		}
