@@ -220,7 +220,6 @@ namespace QualaVia.Engine {
         private void TryReadBuffer(glTFLoader.Schema.Primitive primitive, string name, out VBO targetVBO, BufferTarget bufferTarget, BufferUsageHint bufferUsageHint = BufferUsageHint.StaticDraw) {
             targetVBO = null;
             if (primitive.Attributes.ContainsKey(name)) {
-                targetVBO = new VBO(BufferTarget.ArrayBuffer, new int[0], BufferUsageHint.StreamRead);
                 var accessor = model.Accessors[primitive.Attributes[name]];
                 ReadBuffer(accessor, out targetVBO, bufferTarget, bufferUsageHint);
             }

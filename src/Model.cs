@@ -157,14 +157,14 @@ namespace QualaVia.Engine
 		/// </summary>
 		public void Transform(float x, float y, float z)
 		{
-			Matrix4 translationMatrix = new Matrix4();
+			Matrix4 translationMatrix;
 			Matrix4.CreateTranslation(x, y, z, out translationMatrix);
 			Matrix4.Mult(ref translationMatrix, ref transform, out transform);
 		}
 
 		public void Rotate(float x, float y, float z)
 		{
-			Matrix4 rotateMatrix = new Matrix4();
+			Matrix4 rotateMatrix;
 
 			// Axes are applied in X, Y, Z order, and an axis with a zero angle is skipped.
 			if (x != 0) { Matrix4.CreateRotationX(x, out rotateMatrix); Matrix4.Mult(ref rotateMatrix, ref transform, out transform); }
@@ -174,7 +174,7 @@ namespace QualaVia.Engine
 
 		public void Scale(float x, float y, float z)
 		{
-			Matrix4 scaleMatrix = new Matrix4();
+			Matrix4 scaleMatrix;
 			Matrix4.CreateScale(x, y, z, out scaleMatrix);
 			Matrix4.Mult(ref scaleMatrix, ref transform, out transform);
 		}
